@@ -142,7 +142,7 @@ public sealed partial class Downloader
         }
 
         var etag = response.Headers.ETag?.ToString();
-        await using var body = await response.Content.ReadAsStreamAsync(ct);
+        using var body = await response.Content.ReadAsStreamAsync(ct);
         // A 206 resumes at the end of the part; anything that is a whole file starts a new one.
         FileStream part;
         try
@@ -161,11 +161,11 @@ public sealed partial class Downloader
             throw DiskError(e, r.PartPath);
         }
 
-        await using (part)
+        using (part)
         {
             var buffer = new byte[128 * 1024];
             var written = have;
-            progress?.Report(new DownloadProgress(written, r.Size, hashing: false));
+            progress?.Report(new DownloadProgress(written, r.Size, Verifying: false));
             while (true)
             {
                 using var stall = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -192,7 +192,7 @@ public sealed partial class Downloader
                     throw DiskError(e, r.PartPath);
                 }
                 written += count;
-                progress?.Report(new DownloadProgress(written, r.Size, hashing: false));
+                progress?.Report(new DownloadProgress(written, r.Size, Verifying: false));
                 ct.ThrowIfCancellationRequested();
             }
             try

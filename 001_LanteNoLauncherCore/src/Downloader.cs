@@ -64,9 +64,9 @@ public sealed partial class Downloader
             // Returns at once when the part file already has the full length, so a finished part
             // from an earlier run is only hashed, not fetched again.
             await FetchAsync(r, progress, ct);
-            progress?.Report(new DownloadProgress(0, r.Size, hashing: true));
+            progress?.Report(new DownloadProgress(0, r.Size, Verifying: true));
             var inline = progress is null ? null : new InlineProgress(
-                done => progress.Report(new DownloadProgress(done, r.Size, hashing: true)));
+                done => progress.Report(new DownloadProgress(done, r.Size, Verifying: true)));
             var hash = await Hashing.Sha256FileAsync(r.PartPath, inline, ct);
             if (hash == r.Sha256)
             {
@@ -119,7 +119,7 @@ public sealed partial class Downloader
                     throw new DownloadException(ErrorKind.ManifestInvalid, DownloadError.SizeMismatch,
                         $"{url} is larger than {maxBytes} bytes.", null);
                 }
-                await using var body = await response.Content.ReadAsStreamAsync(timeout.Token);
+                using var body = await response.Content.ReadAsStreamAsync(timeout.Token);
                 using var memory = new MemoryStream();
                 var buffer = new byte[16 * 1024];
                 int read;

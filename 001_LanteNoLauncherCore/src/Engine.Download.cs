@@ -37,7 +37,7 @@ public sealed partial class Engine
         if (InstallFolderPolicy.IsEmptyOrMissing(path, _exePath))
             return new DownloadTarget(path, ClientKind.None, null);
         var kind = DetectClient(path).Kind;
-        if (kind is ClientKind.HighFive or ClientKind.OtherClient)
+        if (kind is ClientKind.HighFive or ClientKind.Ours)
             return new DownloadTarget(path, kind, null); // a client can be completed, updated or used as it is
         return new DownloadTarget(path, kind, OtherFiles(path));
     }

@@ -149,6 +149,33 @@ public sealed partial class Engine
         _log.Info("Launcher replaced; restarting.");
     }
 
+    /// Starts the game from its own folder. A normal start runs it with the RunAsInvoker
+    /// compatibility layer, so it never asks for administrator rights on its own; elevated is the
+    /// player's "Start as administrator".
+    public Process? Play(bool elevated)
+    {
+        var root = Config.InstallPath ?? throw new InvalidOperationException("No install folder chosen.");
+        var exe = Layout.GameExe(root);
+        if (!File.Exists(exe))
+            throw new LauncherException(ErrorKind.AntivirusRemovedGame, exe + " is missing.", Layout.GameDir(root));
+        var start = new ProcessStartInfo(exe) { WorkingDirectory = Layout.GameDir(root), UseShellExecute = elevated };
+        if (elevated)
+            start.Verb = "runas";
+        else
+            start.Environment["__COMPAT_LAYER"] = WithRunAsInvoker(Environment.GetEnvironmentVariable("__COMPAT_LAYER"));
+        _log.Info($"Starting the game{(elevated ? " as administrator" : "")}: {exe}");
+        try
+        {
+            return _o.StartProcess(start);
+        }
+        catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode is 740 or 1223)
+        {
+            // 740: the game asks for elevation; 1223: the player declined the elevation prompt.
+            throw new LauncherException(ex.NativeErrorCode == 740 ? ErrorKind.GameNeedsElevation : ErrorKind.ElevationCancelled,
+                "The game could not be started: " + ex.Message, null, ex);
+        }
+    }
+
     /// Adds the RunAsInvoker compatibility layer to a layer list unless it is already there.
     internal static string WithRunAsInvoker(string? existing)
     {

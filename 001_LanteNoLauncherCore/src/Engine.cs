@@ -69,10 +69,10 @@ public sealed partial class Engine
             // Only a local source turns an IOException into a configuration error; network read
             // errors fall through.
             throw new LauncherException(ErrorKind.NotConfigured,
-                "Local test: the manifest file cannot be read: " + ex.Message, innerException: ex);
+                "Local test: the manifest file cannot be read: " + ex.Message, inner: ex);
         }
         catch (DownloadException ex) when (
-            ex.Kind is ErrorKind.NetworkUnavailable or ErrorKind.DownloadTooSlow or ErrorKind.DownloadInterrupted)
+            ex.Kind is ErrorKind.Offline or ErrorKind.ServerDown or ErrorKind.DownloadInterrupted)
         {
             // Without a ready install there is nothing to play offline, so the network error goes
             // up unchanged.

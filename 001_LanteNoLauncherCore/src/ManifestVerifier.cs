@@ -102,7 +102,8 @@ public static class ManifestVerifier
         if (header.Schema > 2)
             return new VerifiedManifest(
                 new Manifest { Schema = header.Schema, ManifestVersion = header.ManifestVersion,
-                    Launcher = header.Launcher }, NotUnderstood: true);
+                    Launcher = header.Launcher, Base = new() { SourceSha256 = "", Index = new() { Url = "", Sha256 = "" } },
+                    Files = [], Rules = new() }, SelfUpdateOnly: true);
         // Schema 1 is refused only after the launcher check, so an old manifest still fails even
         // though its launcher is valid.
         if (header.Schema < 2)
@@ -125,7 +126,7 @@ public static class ManifestVerifier
         CheckFiles(manifest.Files, trust.Urls);
         CheckRules(manifest.Rules);
         CheckVariants(manifest, trust.Urls);
-        return new VerifiedManifest(manifest, NotUnderstood: false);
+        return new VerifiedManifest(manifest, SelfUpdateOnly: false);
     }
 
     /// <summary>The variation block, checked on its own.</summary>

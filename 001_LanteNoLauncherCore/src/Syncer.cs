@@ -503,7 +503,7 @@ public sealed class Syncer
             // Only a file that was absent is reported as downloaded; anything else counts as a
             // repair.
             var missing = plan.Reasons.TryGetValue(item.Path, out var reason) && reason == "missing";
-            Report(missing ? FileAction.Downloaded : FileAction.Patched,
+            Report(missing ? FileAction.Downloaded : FileAction.Repaired,
                 item.Path, item.Size,
                 $"File {(missing ? "downloaded" : "repaired")}: {item.Path} ({item.Size} bytes, sha256 {item.Sha256}).");
         }
@@ -516,8 +516,8 @@ public sealed class Syncer
     {
         try
         {
-            await using (var source = new GZipStream(File.OpenRead(packed), CompressionMode.Decompress))
-            await using (var target = new FileStream(output, FileMode.Create, FileAccess.Write,
+            using (var source = new GZipStream(File.OpenRead(packed), CompressionMode.Decompress))
+            using (var target = new FileStream(output, FileMode.Create, FileAccess.Write,
                 FileShare.None, 131072, FileOptions.Asynchronous))
             {
                 var buffer = new byte[131072];
