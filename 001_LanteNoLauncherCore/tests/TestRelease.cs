@@ -144,10 +144,12 @@ internal sealed class TestRelease : HttpMessageHandler
         IsGameRunning = _ => GameRunning,
     });
 
-    /// <summary>A finished install of the current release in <see cref="Install"/>.</summary>
+    /// <summary>A finished install of the current release in <see cref="Install"/>, made by the
+    /// launcher at <see cref="Exe"/>.</summary>
     public async Task<Engine> InstalledAsync()
     {
         var engine = NewEngine();
+        engine.DecideFolder(Exe, out _, out _);
         await engine.CheckAsync();
         engine.SetInstallFolder(Install);
         await engine.InstallOrUpdateAsync();

@@ -10,7 +10,11 @@ sealed record LocalTestOptions(string ManifestFile, byte[] PublicKey, string? Ob
 
 static class LocalTest
 {
+#if LOCAL_TEST
+    public const bool Compiled = true;
+#else
     public const bool Compiled = false;
+#endif
     public const string ManifestOption = "--test-manifest";
     public const string KeyOption = "--test-key";
     public const string FilesOption = "--test-files";

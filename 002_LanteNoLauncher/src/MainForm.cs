@@ -418,13 +418,13 @@ internal sealed class MainForm : Form
         {
             // The player closed the window while something was running; nothing more to show.
         }
-        catch (LauncherException e) when (e.Kind == ErrorKind.AccessDenied)
+        catch (LauncherException e) when (e.Kind == ErrorKind.GameNeedsElevation)
         {
             _log.Warn(e.Message);
             ShowError(UserMessages.For(e), L10n.T("Start as administrator", "Εκκίνηση ως διαχειριστής"),
                 () => PlayAsync(elevated: true));
         }
-        catch (LauncherException e) when (e.Kind == ErrorKind.StartedByWindows)
+        catch (LauncherException e) when (e.Kind == ErrorKind.ElevationCancelled)
         {
             _log.Warn(e.Message);
             ShowError(UserMessages.For(e), L10n.T("Play", "Παίξε"), () => PlayAsync(elevated: false));
@@ -452,12 +452,12 @@ internal sealed class MainForm : Form
         if (!_folderDecided)
         {
             string? firstUsed = _engine.InstallPath;
-            // _ownFolderProblem is passed by ref so the reason found here is kept for later
-            // checks, which skip this block.
-            _source = _engine.DecideFolder(_exePath, ref _ownFolderProblem, out var question);
+            // _ownFolderProblem is a field so the reason found here is kept for later checks,
+            // which skip this block.
+            _source = _engine.DecideFolder(_exePath, out _ownFolderProblem, out var question);
             // The installed folder changed from the one used before: repoint the shortcut to
             // this copy.
-            if (_source == FolderSource.Installed
+            if (_source == FolderSource.OwnFolderKnown
                 && firstUsed != null && !firstUsed.Equals(_engine.InstallPath, StringComparison.OrdinalIgnoreCase))
                 RefreshShortcut(_exePath);
 
@@ -468,12 +468,12 @@ internal sealed class MainForm : Form
                 answer = _engine.AnswerFolderQuestion(question, choice);
                 detail = choice switch
                 {
-                    FolderAnswer.Saved => "saved, confirmed after the launcher was moved",
-                    FolderAnswer.FreshInstall when answer == null => "new copy next to the launcher",
+                    FolderAnswer.UseSaved => "saved, confirmed after the launcher was moved",
+                    FolderAnswer.InstallHere when answer == null => "new copy next to the launcher",
                     _ => "to be chosen"
                 };
             }
-            else if (_source == FolderSource.OwnFolder)
+            else if (_source == FolderSource.OwnFolderNew)
             {
                 detail = "own folder with game files, checked before anything is written";
             }
@@ -490,14 +490,14 @@ internal sealed class MainForm : Form
         string? problem = answer ?? _ownFolderProblem;
         // The launcher's own folder already holds game files: it is looked at as a client
         // before anything is written there.
-        if (status.Step != NextStep.SelfUpdate && _source == FolderSource.OwnFolder)
+        if (status.Step != NextStep.SelfUpdate && _source == FolderSource.OwnFolderNew)
         {
             string? own = _engine.PendingOwnFolder;
             if (own != null)
             {
                 // The source is switched before the client check. If that check returns false, the
                 // own folder is not looked at again.
-                _source = FolderSource.NextToLauncher;
+                _source = FolderSource.Saved;
                 if (await CheckClientFolderAsync(own, ownFolder: true)) return;
             }
         }
@@ -507,14 +507,14 @@ internal sealed class MainForm : Form
             case NextStep.SelfUpdate:
                 await SelfUpdateAsync();
                 break;
-            case NextStep.NeedsFolderChoice:
+            case NextStep.ChooseFolder:
                 ShowFolderChoice();
                 if (problem != null) ShowFolderHint(problem, error: true);
                 break;
             case NextStep.DriveMissing:
                 ShowDriveMissing();
                 break;
-            case NextStep.Sync:
+            case NextStep.Install:
                 await SyncAsync(L10n.T("Getting the game ready...", "Προετοιμασία του παιχνιδιού..."), fullVerify: false);
                 break;
             case NextStep.Update:
@@ -571,7 +571,7 @@ internal sealed class MainForm : Form
         _log.Info("Player opened \"Change folder\" (current: " + current + ").");
         // The folder is cleared without being remembered, so quitting at the choice screen leaves
         // the earlier folder in place.
-        _engine.ClearInstallFolder(remember: false);
+        _engine.ClearInstallFolder(removeState: false);
         ShowFolderChoice();
     }
 
@@ -664,8 +664,8 @@ internal sealed class MainForm : Form
         if (licensed != null) { await PickFolderAsync(licensed); return; }
 
         if (!choseThisFolder) _log.Info("Player pressed Download the game: " + target.Path + ".");
-        // remember: false means the folder is not remembered from here.
-        _engine.SetInstallFolder(target.Path, remember: false);
+        // A new install: the folder holds no client to verify file by file.
+        _engine.SetInstallFolder(target.Path);
         // Once a new folder is in use there is nothing left for "Back" to return to.
         _previousFolder = null;
         _folderPanel.Visible = false;
@@ -710,11 +710,11 @@ internal sealed class MainForm : Form
         ClientDetection detection = await Task.Run(() => _engine.DetectClient(folder));
         // An own folder with no client in it is not an error; the caller falls back to the normal
         // flow.
-        if (detection.Kind == ClientKind.Missing && ownFolder) return false;
-        if (detection.Kind is ClientKind.Missing or ClientKind.DifferentVersion)
+        if (detection.Kind == ClientKind.None && ownFolder) return false;
+        if (detection.Kind is ClientKind.None or ClientKind.OtherVersion)
         {
             // A High Five client below the folder the player pointed at is the better answer.
-            string? child = !ownFolder && detection.Kind == ClientKind.Missing
+            string? child = !ownFolder && detection.Kind == ClientKind.None
                 ? await Task.Run(() => _engine.HighFiveBelow(folder))
                 : null;
             if (child != null)
@@ -731,7 +731,7 @@ internal sealed class MainForm : Form
                 return await ChooseAnotherAsync(ownFolder);
             }
 
-            string explanation = detection.Kind == ClientKind.DifferentVersion
+            string explanation = detection.Kind == ClientKind.OtherVersion
                 ? L10n.T("This folder has a different Lineage 2 version.", "Αυτός ο φάκελος έχει διαφορετική έκδοση του Lineage 2.")
                 : L10n.T("This folder does not contain a High Five client.", "Αυτός ο φάκελος δεν περιέχει client High Five.");
             int choice = Ask(explanation,
@@ -825,9 +825,9 @@ internal sealed class MainForm : Form
     private void LeaveOwnFolder()
     {
         string? ours = _engine.InstallPath;
-        if (ours != null && _previousFolder == null) { _previousFolder = ours; _engine.ClearInstallFolder(remember: false); }
+        if (ours != null && _previousFolder == null) { _previousFolder = ours; _engine.ClearInstallFolder(removeState: false); }
         // Fresh means a later check does not treat the launcher's folder as a client again.
-        _source = FolderSource.Fresh;
+        _source = FolderSource.FirstRun;
         UpdateGameFolder();
     }
 
@@ -1179,7 +1179,7 @@ internal sealed class MainForm : Form
             // False means nothing changed, so no preview is needed.
             if (!_engine.SetVariant(group.Id, option.Id)) return;
         }
-        catch (LauncherException e) when (e.Kind == ErrorKind.VariantRejected)
+        catch (LauncherException e) when (e.Kind == ErrorKind.GameRunning)
         {
             // The game is running: back to exactly what was showing.
             _log.Warn(e.Message);
@@ -1373,9 +1373,9 @@ internal sealed class MainForm : Form
         var button = TaskDialog.ShowDialog(this, page);
         // With AllowCancel off, any result other than the two named buttons counts as keeping the
         // saved folder.
-        return button == fresh ? LanteNo.Launcher.Core.FolderAnswer.FreshInstall
-            : button == other ? LanteNo.Launcher.Core.FolderAnswer.PickAnother
-            : LanteNo.Launcher.Core.FolderAnswer.Saved;
+        return button == fresh ? LanteNo.Launcher.Core.FolderAnswer.InstallHere
+            : button == other ? LanteNo.Launcher.Core.FolderAnswer.ChooseAnother
+            : LanteNo.Launcher.Core.FolderAnswer.UseSaved;
     }
 
     private void StartProgress()

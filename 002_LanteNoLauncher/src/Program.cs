@@ -20,7 +20,7 @@ internal static class Program
 
         // Argument errors are reported before the mutex is taken, so a bad command line never
         // blocks a correct retry.
-        var test = LocalTest.Parse(args, release: false, out var error);
+        var test = LocalTest.Parse(args, LocalTest.Compiled, out var error);
         if (error != null)
         {
             MessageBox.Show(error, "LanteNo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -77,7 +77,7 @@ internal static class Program
             if (details) log.Info("Started with --details: the support view.");
 
             // Native components are used only for the live release, not a test drive.
-            var form = new MainForm(engine, log, runningPath, natives: test == null, detailsFirst: details);
+            var form = new MainForm(engine, log, runningPath, shellIntegration: test == null, supportView: details);
             if (test != null) form.Text = "LanteNo  [LOCAL TEST - not the live release]";
 
             Application.Run(form);
