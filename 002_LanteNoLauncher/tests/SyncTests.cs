@@ -67,16 +67,21 @@ public class SyncTests
     [Fact]
     public void Cancel_DuringADownload_StopsSafely_AndContinueFinishesIt() => Window.Run(w =>
     {
+        using var downloading = new ManualResetEventSlim();
         using var hold = new ManualResetEventSlim();
         w.Release.Fault = request =>
         {
-            if (request.RequestUri!.AbsolutePath.StartsWith("/files/")) hold.Wait();
+            if (request.RequestUri!.AbsolutePath.StartsWith("/files/"))
+            {
+                downloading.Set();
+                hold.Wait();
+            }
             return null;
         };
         w.Open();
         w.Until(() => w.Form.FolderChoiceVisible, "the first-run screen");
         w.Form.ClickDownloadChoice();
-        w.Until(() => w.Form.SyncRunning && w.Release.Requests.Any(r => r.StartsWith("/files/")), "a download");
+        w.Until(() => w.Form.SyncRunning && downloading.IsSet, "a download");
 
         Assert.Equal("Cancel", w.Form.SecondaryText);
         w.Form.ClickSecondary();
