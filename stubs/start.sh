@@ -56,7 +56,7 @@ server publish "$release" "$site" "$state" "$host" "$work/launcher-$version/Lant
 
 grep -qE "[[:space:]]$host([[:space:]]|\$)" /etc/hosts || echo "127.0.0.1 $host" | $sudo tee -a /etc/hosts >/dev/null
 
-server serve "$site" "$state" "$host" &
+dotnet "$work/server/ReleaseServer.dll" serve "$site" "$state" "$host" &
 serving=$!
 trap 'kill $serving 2>/dev/null || true' EXIT
 until (exec 3<>"/dev/tcp/$host/443") 2>/dev/null; do
