@@ -62,17 +62,21 @@ static void Publish(string release, string site, string state, string host, stri
         return (name, served.Length, gzip);
     }
 
-    List<FileEntry> Entries(string folder) =>
-    [
-        .. Files(folder).Select(file =>
+    // Each file of a folder, stored, with what the manifest and the index say of it.
+    IEnumerable<(string Path, long Size, string Sha256, string Name, long Packed, bool Gzip)> Stored(string folder) =>
+        Files(folder).Select(file =>
         {
             var bytes = File.ReadAllBytes(file.Full);
             var (name, packed, gzip) = Store(bytes, mayGzip: true);
-            return new FileEntry
-            {
-                Path = file.Path, Size = bytes.Length, Sha256 = Hashing.Sha256(bytes), Url = Url(name),
-                Enc = gzip ? "gzip" : null, Object = gzip ? name : null, Packed = gzip ? packed : null,
-            };
+            return (file.Path, (long)bytes.Length, Hashing.Sha256(bytes), name, packed, gzip);
+        });
+
+    List<FileEntry> Entries(string folder) =>
+    [
+        .. Stored(folder).Select(f => new FileEntry
+        {
+            Path = f.Path, Size = f.Size, Sha256 = f.Sha256, Url = Url(f.Name),
+            Enc = f.Gzip ? "gzip" : null, Object = f.Gzip ? f.Name : null, Packed = f.Gzip ? f.Packed : null,
         }),
     ];
 
@@ -80,15 +84,9 @@ static void Publish(string release, string site, string state, string host, stri
     {
         Files =
         [
-            .. Files(Path.Combine(release, "base")).Select(file =>
+            .. Stored(Path.Combine(release, "base")).Select(f => new IndexEntry
             {
-                var bytes = File.ReadAllBytes(file.Full);
-                var (name, packed, gzip) = Store(bytes, mayGzip: true);
-                return new IndexEntry
-                {
-                    Path = file.Path, Size = bytes.Length, Sha256 = Hashing.Sha256(bytes),
-                    Object = name, Packed = packed, Enc = gzip ? "gzip" : "none",
-                };
+                Path = f.Path, Size = f.Size, Sha256 = f.Sha256, Object = f.Name, Packed = f.Packed, Enc = f.Gzip ? "gzip" : "none",
             }),
         ],
     };
