@@ -35,7 +35,7 @@ server() { dotnet "$work/server/ReleaseServer.dll" "$@"; }
 if [ ! -d "$release" ]; then
   echo "Making a sample client in $release"
   mkdir -p "$release/base/system" "$release/base/maps" "$release/base/textures"
-  printf 'MZ LanteNo sample game client\n' > "$release/base/system/L2.exe"
+  mcs -nologo -out:"$release/base/system/L2.exe" "$repo/stubs/SampleGame/L2.cs"
   printf '[Engine]\nGameName=LanteNo\nWidth=1024\nHeight=768\n' > "$release/base/system/L2.ini"
   head -c 2000000 /dev/urandom > "$release/base/maps/20_21.unr"
   head -c 500000 /dev/urandom > "$release/base/maps/21_21.unr"
