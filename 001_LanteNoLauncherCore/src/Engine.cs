@@ -491,12 +491,14 @@ public sealed partial class Engine
     }
 
     /// Forget the saved game and start over (first-run screen). Removing the state folder
-    /// (the prepared download) is optional and on by default.
-    public void ClearInstallFolder(bool removeState = true)
+    /// (the prepared download) is optional and on by default. With remember false the folder is
+    /// cleared in memory only, so quitting at the choice screen leaves the saved folder in place.
+    public void ClearInstallFolder(bool removeState = true, bool remember = true)
     {
         var dir = Config.InstallPath;
         Config.InstallPath = null;
-        SaveConfig();
+        if (remember)
+            SaveConfig();
         _checkedPlan = null;
         // With removeState false the prepared download stays, so picking the folder again can
         // resume it.

@@ -571,7 +571,7 @@ internal sealed class MainForm : Form
         _log.Info("Player opened \"Change folder\" (current: " + current + ").");
         // The folder is cleared without being remembered, so quitting at the choice screen leaves
         // the earlier folder in place.
-        _engine.ClearInstallFolder(removeState: false);
+        _engine.ClearInstallFolder(removeState: false, remember: false);
         ShowFolderChoice();
     }
 
@@ -825,7 +825,7 @@ internal sealed class MainForm : Form
     private void LeaveOwnFolder()
     {
         string? ours = _engine.InstallPath;
-        if (ours != null && _previousFolder == null) { _previousFolder = ours; _engine.ClearInstallFolder(removeState: false); }
+        if (ours != null && _previousFolder == null) { _previousFolder = ours; _engine.ClearInstallFolder(removeState: false, remember: false); }
         // Fresh means a later check does not treat the launcher's folder as a client again.
         _source = FolderSource.FirstRun;
         UpdateGameFolder();

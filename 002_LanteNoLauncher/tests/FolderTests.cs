@@ -34,6 +34,8 @@ public class FolderTests
         Assert.Equal("Back", w.Form.ChangeFolderText);
         Assert.Null(w.Engine.InstallPath);
         Assert.StartsWith("Game folder:  choose a new one (now: ", w.Form.GameFolderText);
+        // Quitting here keeps the game: a restart reads the saved folder back.
+        Assert.Equal(w.Release.Install, w.Release.NewEngine().InstallPath);
 
         w.Form.ClickChangeFolder();
         w.UntilReady();
