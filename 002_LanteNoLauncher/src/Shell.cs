@@ -8,8 +8,8 @@ namespace LanteNo.Launcher;
 /// <summary>
 /// What the launcher asks of the Windows shell: the folders Windows treats as throwaway, a
 /// desktop shortcut, a copy of the launcher in the game folder, an Explorer window and a dark
-/// title bar. All best effort: a failure is logged, never thrown. Off Windows only opening a
-/// folder does anything.
+/// title bar. All best effort: a failure is never thrown, and the shortcut and the copy log
+/// theirs. Off Windows only opening a folder does anything.
 /// </summary>
 internal static class Shell
 {
@@ -85,7 +85,7 @@ internal static class Shell
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException
             or InvalidOperationException or UnauthorizedAccessException)
         {
-            // Nothing to open it with; the folder is named in the log's own lines.
+            // Nothing to open it with: the folder is simply not shown.
         }
     }
 
