@@ -138,7 +138,8 @@ public static class ManifestVerifier
             throw Bad("Too many variant groups.");
 
         var manifestPaths = new HashSet<string>(
-            manifest.Files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
+            manifest.Files.Select(f => PathSafety.NormalizeWritable(f.Path, true)),
+            StringComparer.OrdinalIgnoreCase);
         // One file may be managed by one group only.
         var owner = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var seenGroups = new HashSet<string>(StringComparer.Ordinal);
@@ -177,10 +178,10 @@ public static class ManifestVerifier
                 // Every path an option names, whatever its list, once only.
                 CheckFiles(option.Files, urls);
                 var optionPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                // Omit paths are normalized here, as the sequence is enumerated, so case and
-                // separator variants of one path collide in optionPaths.
-                foreach (string path in option.Files.Select(f => f.Path).Concat(
-                             option.Omit.Select(p => CheckOmitPath(p))))
+                // File and omit paths are normalized here, as the sequence is enumerated, so case
+                // and separator variants of one path collide in optionPaths.
+                foreach (string path in option.Files.Select(f => PathSafety.NormalizeWritable(f.Path, true))
+                             .Concat(option.Omit.Select(p => CheckOmitPath(p))))
                 {
                     if (!optionPaths.Add(path))
                         throw Bad($"Option '{group.Id}/{option.Id}' names '{path}' twice.");
@@ -211,12 +212,14 @@ public static class ManifestVerifier
     {
         List<VariantGroup>? groups = manifest.Variants;
         // Run after CheckVariants and the base index download; it assumes the lists were already
-        // checked as non-null and the paths normalized.
+        // checked as non-null and the paths valid, and compares them normalized, as Merge does.
         if (groups is null || groups.Count == 0) return;
-        var basePaths = new HashSet<string>(index.Files.Select(f => f.Path), StringComparer.OrdinalIgnoreCase);
+        var basePaths = new HashSet<string>(index.Files.Select(f => PathSafety.NormalizeWritable(f.Path, true)),
+            StringComparer.OrdinalIgnoreCase);
         foreach (VariantGroup group in groups)
             foreach (VariantOption option in group.Options)
-                foreach (string path in option.Files.Select(f => f.Path).Concat(option.Omit))
+                foreach (string path in option.Files.Select(f => f.Path).Concat(option.Omit)
+                             .Select(p => PathSafety.NormalizeWritable(p, true)))
                     if (!basePaths.Contains(path))
                         throw Bad($"Variant path '{path}' ({group.Id}/{option.Id}) is not a file of the base client.");
     }

@@ -83,6 +83,21 @@ public class RuleTests
         Assert.Equal(ManifestError.Invalid, count.Error);
     }
 
+    [Fact]
+    public async Task VariantPaths_InAnotherSpelling_NameTheSameFile()
+    {
+        using var r = new TestRelease();
+        VariantGroup Group(VariantOption option) => new()
+            { Id = "look", Title = "Look", Default = "a", Options = [new VariantOption { Id = "a", Title = "A" }, option] };
+        r.Patch = [r.Entry("maps/b.unr", [1])];
+        Assert.Throws<ManifestException>(() => Verify(r, m => m with
+            { Variants = [Group(new() { Id = "b", Title = "B", Files = [r.Entry("maps\\b.unr", [2])] })] }));
+
+        r.Variants = [Group(new() { Id = "b", Title = "B", Omit = ["textures\\copy.utx"] })];
+        r.Publish();
+        Assert.Equal(NextStep.ChooseFolder, (await r.NewEngine().CheckAsync()).Step);
+    }
+
     private static VerifiedManifest Verify(TestRelease r, Func<Manifest, Manifest> edit) =>
         ManifestVerifier.Verify(r.Publish(edit), r.Trust, 0);
 }
