@@ -51,9 +51,10 @@ public sealed partial class Engine
             throw new LauncherException(ErrorKind.NotConfigured,
                 "No manifest public keys are compiled into this build.");
 
-        // Cleared first so a failed check leaves no stale manifest or plan for Items, Install or
-        // Repair to use.
+        // Cleared first so a failed check leaves no stale manifest, index or plan for Items,
+        // Install or Repair to use.
         _manifest = null;
+        _index = null;
         _checkedPlan = null;
 
         byte[] manifestRaw;
@@ -124,8 +125,18 @@ public sealed partial class Engine
                 "Manifest schema is newer than this launcher but no newer launcher is published.");
 
         // The variant check needs the index, and it runs before anything uses Choices or Items.
-        _index = await LoadIndexAsync(m.Base, ct);
-        ManifestVerifier.CheckVariantsAgainstBase(m, _index);
+        // If either fails, the manifest is dropped with the index, so neither is used alone.
+        try
+        {
+            _index = await LoadIndexAsync(m.Base, ct);
+            ManifestVerifier.CheckVariantsAgainstBase(m, _index);
+        }
+        catch
+        {
+            _manifest = null;
+            _index = null;
+            throw;
+        }
         foreach (var c in Choices)
             _log.Info("Setting " + c.Label + ".");
 

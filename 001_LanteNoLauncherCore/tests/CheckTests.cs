@@ -58,6 +58,23 @@ public class CheckTests
     }
 
     [Fact]
+    public async Task RecheckThatCannotLoadTheNewIndex_KeepsNoManifest()
+    {
+        using var r = new TestRelease();
+        var engine = r.NewEngine();
+        await engine.CheckAsync();
+        r.Base["maps/c.unr"] = TestRelease.Bytes("map C", 100);
+        r.ManifestVersion = 2;
+        r.Publish();
+        r.Served.Remove("/index.json.gz");
+
+        await Assert.ThrowsAsync<DownloadException>(() => engine.CheckAsync());
+
+        Assert.Null(engine.Manifest);
+        Assert.Throws<InvalidOperationException>(() => engine.Items());
+    }
+
+    [Fact]
     public async Task CorruptConfig_StartsFromDefaults()
     {
         using var r = new TestRelease();
