@@ -377,12 +377,14 @@ public sealed class Syncer
         if (plan.ToDelete.Count + plan.ToQuarantine.Count + plan.ToRemove.Count > 0)
             progress?.Report(new EngineProgress(Phase.Applying, 0, 0, 0, 0));
 
-        // Every file to remove or quarantine is first opened exclusively. One locked file then
-        // stops the run before any file has been moved or deleted.
+        // Every file to remove, quarantine or delete is first opened exclusively. One locked file
+        // then stops the run before any file has been moved or deleted.
         foreach (var omit in plan.ToRemove)
             EnsureRemovable(omit);
         foreach (var path in plan.ToQuarantine)
             EnsureRemovable(new OmittedFile(path, 0, "unknown program file"));
+        foreach (var path in plan.ToDelete)
+            EnsureRemovable(new OmittedFile(path, 0, "incompatible"));
         if (plan.ToQuarantine.Count > 0)
         {
             // Each run gets its own timestamped folder, so earlier quarantined files are never

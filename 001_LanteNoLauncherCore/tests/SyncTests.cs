@@ -33,6 +33,10 @@ public class SyncTests
         var engine = r.NewEngine();
 
         Assert.Equal(NextStep.Update, (await engine.CheckAsync()).Step);
+        // A file to delete that another program holds stops the run before anything is moved.
+        using (new FileStream(Path.Combine(r.Install, "maps/old.unr"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Equal(ErrorKind.GameRunning, (await Assert.ThrowsAsync<LauncherException>(() => engine.InstallOrUpdateAsync())).Kind);
+        Assert.True(File.Exists(Path.Combine(r.Install, "system/hook.dll")));
         await engine.InstallOrUpdateAsync();
 
         Assert.Equal(patched, r.Installed("maps/b.unr"));
