@@ -110,9 +110,12 @@ public sealed partial class Engine
 
         var index = IndexReader.Parse(await File.ReadAllBytesAsync(file, ct));
         // The count check catches an index that passes its hash but does not match the manifest's
-        // base.
+        // base; such an index is not kept, so the cache never hands it out unchecked.
         if (index.Files.Count != baseInfo.FileCount)
+        {
+            File.Delete(file);
             throw new ManifestException(ManifestError.Invalid, "Base index file count does not match the manifest.");
+        }
         return index;
     }
 
