@@ -93,10 +93,10 @@ public static class ManifestSigner
     /// <summary>Builds the signed envelope for a manifest object (see docs/launcher/02 §2.4).</summary>
     public static byte[] BuildEnvelope(Manifest manifest, byte[] privateKey)
     {
-        // The payload signed here is the indented Options form, and the signature covers exactly
-        // these bytes, so a verifier must check the base64-decoded payload as carried rather than
-        // a re-serialized manifest.
-        var payload = JsonSerializer.SerializeToUtf8Bytes(manifest, ManifestJson.Options);
+        // The payload signed here is the compact form, and the signature covers exactly these
+        // bytes, so a verifier must check the base64-decoded payload as carried rather than a
+        // re-serialized manifest.
+        var payload = JsonSerializer.SerializeToUtf8Bytes(manifest, ManifestJson.Compact);
         return BuildEnvelope(payload, privateKey);
     }
 

@@ -23,7 +23,7 @@ public class CheckTests
     {
         using var r = new TestRelease();
         var envelope = JsonSerializer.Deserialize<ManifestEnvelope>(r.Served["/manifest.json"], ManifestJson.Options)!;
-        var payload = Encoding.UTF8.GetString(Convert.FromBase64String(envelope.Payload)).Replace("\"manifestVersion\": 1", "\"manifestVersion\": 9");
+        var payload = Encoding.UTF8.GetString(Convert.FromBase64String(envelope.Payload)).Replace("\"manifestVersion\":1", "\"manifestVersion\":9");
         r.Served["/manifest.json"] = JsonSerializer.SerializeToUtf8Bytes(
             envelope with { Payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)) }, ManifestJson.Options);
         var tampered = await Assert.ThrowsAsync<ManifestException>(() => r.NewEngine().CheckAsync());
