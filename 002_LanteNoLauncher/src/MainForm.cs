@@ -234,8 +234,9 @@ internal sealed class MainForm : Form
             SizeMode = PictureBoxSizeMode.Zoom,
             BackColor = Background
         };
-        using (var emblem = typeof(MainForm).Assembly.GetManifestResourceStream("logo.png"))
-            if (emblem != null) mark.Image = Image.FromStream(emblem);
+        // The image reads from its stream for as long as it lives, so the stream stays open.
+        var emblem = typeof(MainForm).Assembly.GetManifestResourceStream("logo.png");
+        if (emblem != null) mark.Image = Image.FromStream(emblem);
         var title = new Label
         {
             Text = "LanteNo", Location = new Point(134, 26), AutoSize = true,
