@@ -1197,9 +1197,13 @@ internal sealed class MainForm : Form
         }
 
         // The rows stay locked and Play stays off while the preview plan is built, so a second
-        // click cannot start another preview.
+        // click cannot start another preview; the window is busy, so Repair and "Change folder"
+        // cannot start under it either.
         foreach (var row in _variantRows) SetLocked(row, true);
         _primary.Enabled = false;
+        _busy = true;
+        HideSecondary();
+        UpdateGameFolder();
         // No reporter and no Cancel button are used here. Only closing the window stops this
         // preview.
         SyncPlan preview = await Task.Run(() =>

@@ -29,6 +29,9 @@ public class SyncTests
         Assert.Equal(["Classic", "Modern"], w.Form.SettingOptions("interface"));
 
         w.Form.ClickSetting("interface", "modern");
+        // While the preview is built, neither Repair nor "Change folder" can start under it.
+        Assert.Equal("", w.Form.SecondaryText);
+        Assert.False(w.Form.ChangeFolderEnabled);
         w.Until(() => w.Form.PrimaryText == "Update", "the Update offer");
 
         Assert.Equal("Interface set to Modern. Press Update to apply.", w.Form.StatusText);
