@@ -144,7 +144,7 @@ public sealed partial class Downloader
         var etag = response.Headers.ETag?.ToString();
         using var body = await response.Content.ReadAsStreamAsync(ct);
         // A 206 resumes at the end of the part; anything that is a whole file starts a new one.
-        FileStream part;
+        FileStream? part = null;
         try
         {
             part = new FileStream(r.PartPath, have == 0 ? FileMode.Create : FileMode.Append,
@@ -158,6 +158,8 @@ public sealed partial class Downloader
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
+            // A failed tag file write must not leave the part open and locked.
+            part?.Dispose();
             throw DiskError(e, r.PartPath);
         }
 
