@@ -46,7 +46,7 @@ fi
 
 key=$(server key "$state")
 version=${LAUNCHER_VERSION:-1.0.0}
-dotnet build "$repo/002_LanteNoLauncher" -f net48 -o "$work/launcher-$version" -v q -nologo \
+dotnet build "$repo/LanteNoLauncher" -f net48 -o "$work/launcher-$version" -v q -nologo \
   -p:DownloadHost="$host" -p:ManifestPublicKeyPrimary="$key" -p:Version="$version"
 server publish "$release" "$site" "$state" "$host" "$work/launcher-$version/LanteNoLauncher.exe"
 [ "$mode" = publish ] && exit 0
