@@ -251,10 +251,10 @@ internal sealed class MainForm : Form
         // The folder the game actually lives in, and a way to change it or go back.
         _gameFolder.SetBounds(24, 126, 556, 20);
         _gameFolder.ForeColor = TextDim;
-        _gameFolder.Font = new Font("Segoe UI", 9f);
+        _gameFolder.Font = SmallFont;
         _gameFolder.AutoEllipsis = true;
         StyleButton(_changeFolder, false);
-        _changeFolder.Font = new Font("Segoe UI", 9f);
+        _changeFolder.Font = SmallFont;
         _changeFolder.Text = L10n.T("Change folder…", "Αλλαγή φακέλου…");
         _changeFolder.SetBounds(590, 121, 146, 28);
         _changeFolder.Click += async (_, _) => await RunAsync(ChangeFolderClickedAsync);
@@ -587,7 +587,7 @@ internal sealed class MainForm : Form
         long size = _engine.InstallSize;
         // One extra GiB is added as headroom; for example, a 6 GiB game asks for 7 GiB. A size of
         // 0 hides the line.
-        long needed = size > 0 ? size + 1024L * 1024 * 1024 : 0;
+        long needed = size > 0 ? size + Engine.SafetyMarginBytes : 0;
         _status.ForeColor = TextMain;
         _variantPanel.Visible = false;
         _openLogFolder.Visible = false;

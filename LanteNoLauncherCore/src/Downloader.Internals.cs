@@ -165,7 +165,7 @@ public sealed partial class Downloader
 
         using (part)
         {
-            var buffer = new byte[128 * 1024];
+            var buffer = new byte[BufferSize];
             var written = have;
             progress?.Report(new DownloadProgress(written, r.Size, Verifying: false));
             while (true)

@@ -17,7 +17,7 @@ namespace LanteNo.Launcher.Core;
 public sealed partial class Downloader
 {
     /// <summary>
-    /// Mirrors the RangeRetries default; nothing shown here reads it.
+    /// The RangeRetries default.
     /// </summary>
     public const int DefaultRangeRetries = 2;
     private const int BufferSize = 131072;
@@ -36,7 +36,7 @@ public sealed partial class Downloader
     public TimeSpan StallTimeout { get; set; } = TimeSpan.FromSeconds(30);
 
     /// <summary>How many times a resumed request may come back as a full 200 before the whole body is accepted.</summary>
-    public int RangeRetries { get; set; } = 2;
+    public int RangeRetries { get; set; } = DefaultRangeRetries;
 
     public Downloader(HttpClient http, UrlPolicy policy, ILog? log = null)
     {

@@ -63,7 +63,7 @@ public sealed partial class Engine
             // A local manifest source replaces the download; the network fetch is capped at 1 MiB.
             manifestRaw = _o.ManifestSource is { } localSource
                 ? await localSource(ct)
-                : await _downloader.GetSmallAsync(_o.Trust.Urls.ManifestUrl, 1024 * 1024, ct);
+                : await _downloader.GetSmallAsync(_o.Trust.Urls.ManifestUrl, ManifestVerifier.MaxEnvelopeBytes, ct);
         }
         catch (IOException ex) when (_o.ManifestSource != null)
         {

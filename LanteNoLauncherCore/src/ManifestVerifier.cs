@@ -99,14 +99,14 @@ public static class ManifestVerifier
         CheckLauncher(header.Launcher, trust.Urls);
         // A schema newer than 2 returns after only the header and launcher checks, so a future
         // format can still point to a launcher update while nothing else in it is acted on.
-        if (header.Schema > 2)
+        if (header.Schema > Manifest.SupportedSchema)
             return new VerifiedManifest(
                 new Manifest { Schema = header.Schema, ManifestVersion = header.ManifestVersion,
                     Launcher = header.Launcher, Base = new() { SourceSha256 = "", Index = new() { Url = "", Sha256 = "" } },
                     Files = [], Rules = new() }, SelfUpdateOnly: true);
         // Schema 1 is refused only after the launcher check, so an old manifest still fails even
         // though its launcher is valid.
-        if (header.Schema < 2)
+        if (header.Schema < Manifest.SupportedSchema)
             throw new ManifestException(ManifestError.Invalid,
                 $"Schema {header.Schema} is no longer supported.");
 
