@@ -52,12 +52,12 @@ public sealed partial class Engine
     public DownloadTarget FirstRunTarget()
     {
         var exeDir = _exeDir ?? throw new InvalidOperationException("DecideFolder must run first.");
-        var suggested = _o.SuggestFolder(InstallSize + SafetyMarginBytes);
+        var suggested = _options.SuggestFolder(InstallSize + SafetyMarginBytes);
         var candidates = new List<string> { suggested };
         // The exe folder is a candidate only when it is not a client and not inside a throwaway
         // folder.
         if (DetectClientFolder(_exePath!) == null &&
-            !_o.ThrowawayFolders().Any(f => InstallFolderPolicy.IsSameOrInside(exeDir, f)))
+            !_options.ThrowawayFolders().Any(f => InstallFolderPolicy.IsSameOrInside(exeDir, f)))
             candidates.Insert(0, OwnEmptyFolder(exeDir) ? exeDir : Path.Combine(exeDir, "LanteNo"));
         string? problem = null;
         foreach (var candidate in candidates)
@@ -77,7 +77,7 @@ public sealed partial class Engine
     private bool OwnEmptyFolder(string folder) =>
         InstallFolderPolicy.IsEmptyOrMissing(folder, _exePath) &&
         !folder.Equals(Path.GetPathRoot(folder), StringComparison.OrdinalIgnoreCase) &&
-        !_o.PersonalFolders().Any(f => string.Equals(
+        !_options.PersonalFolders().Any(f => string.Equals(
             Path.TrimEndingDirectorySeparator(Path.GetFullPath(f)), folder, StringComparison.OrdinalIgnoreCase));
 
     /// Everything that could make a first-run download fail, so that another usable suggestion
@@ -109,7 +109,7 @@ public sealed partial class Engine
         long free;
         try
         {
-            free = _o.FreeSpace(path);
+            free = _options.FreeSpace(path);
         }
         catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
         {

@@ -72,18 +72,18 @@ public sealed partial class Engine
         new(_downloader, root, state, _manifest!.Manifest.Rules, _log)
         {
             Activity = a => Activity?.Invoke(a),
-            DownloadParallelism = _o.DownloadParallelism,
-            HashParallelism = _o.HashParallelism,
-            LocalObjectDir = _o.LocalObjectDir,
-            RunningExe = _o.RunningExe,
-            WritingFile = _o.WritingFile,
+            DownloadParallelism = _options.DownloadParallelism,
+            HashParallelism = _options.HashParallelism,
+            LocalObjectDir = _options.LocalObjectDir,
+            RunningExe = _options.RunningExe,
+            WritingFile = _options.WritingFile,
         };
 
     /// The base index named by the manifest: the cached copy when its hash still matches,
     /// otherwise downloaded again (older cached indexes are removed).
     private async Task<BaseIndex> LoadIndexAsync(BaseInfo baseInfo, CancellationToken ct)
     {
-        var dir = Path.Combine(_o.ConfigDir, "index");
+        var dir = Path.Combine(_options.ConfigDir, "index");
         // The file is named by the index hash, so a new index never overwrites a valid cached one.
         var file = Path.Combine(dir, baseInfo.Index.Sha256 + ".json.gz");
         try
@@ -129,10 +129,10 @@ public sealed partial class Engine
         // update and restart loop.
         if (string.Equals(Config.SelfUpdateAttempt, entry.Sha256, StringComparison.Ordinal))
             throw new LauncherException(ErrorKind.NotConfigured,
-                $"Launcher {entry.Version} was already installed but this exe still reports {_o.LauncherVersion}.");
+                $"Launcher {entry.Version} was already installed but this exe still reports {_options.LauncherVersion}.");
 
         var staged = SelfUpdater.NewPath(exePath);
-        _log.Info($"Updating launcher {_o.LauncherVersion} -> {entry.Version} from {entry.Url}.");
+        _log.Info($"Updating launcher {_options.LauncherVersion} -> {entry.Version} from {entry.Url}.");
         await _downloader.DownloadAsync(
             new DownloadRequest(new Uri(entry.Url), staged + ".part", entry.Size, entry.Sha256),
             Relay(progress, p => new EngineProgress(Phase.UpdatingLauncher, p.BytesDone, p.BytesTotal, 0, 0, null)),
@@ -169,7 +169,7 @@ public sealed partial class Engine
         _log.Info($"Starting the game{(elevated ? " as administrator" : "")}: {exe}");
         try
         {
-            return _o.StartProcess(start);
+            return _options.StartProcess(start);
         }
         catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode is 740 or 1223)
         {
@@ -203,7 +203,7 @@ public sealed partial class Engine
         long free;
         try
         {
-            free = _o.FreeSpace(path);
+            free = _options.FreeSpace(path);
         }
         catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)
         {

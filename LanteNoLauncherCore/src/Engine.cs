@@ -11,7 +11,7 @@ public sealed partial class Engine
     /// <summary>
     /// Read-only: the constructor's options are used as given for the engine's whole lifetime.
     /// </summary>
-    private readonly EngineOptions _o;
+    private readonly EngineOptions _options;
     private readonly ILog _log;
     private readonly Downloader _downloader;
     private readonly string _configFile;
@@ -31,7 +31,7 @@ public sealed partial class Engine
 
     public Engine(EngineOptions options)
     {
-        _o = options;
+        _options = options;
         _log = options.Log;
         // The downloader is built once so the backoff swap below affects every later download.
         _downloader = new Downloader(options.Http, options.Trust.Urls, _log);
@@ -47,7 +47,7 @@ public sealed partial class Engine
     public async Task<EngineStatus> CheckAsync(CancellationToken ct = default)
     {
         // Without a key no manifest can be verified, so the check stops before any network access.
-        if (_o.Trust.PublicKeys.Count == 0)
+        if (_options.Trust.PublicKeys.Count == 0)
             throw new LauncherException(ErrorKind.NotConfigured,
                 "No manifest public keys are compiled into this build.");
 
@@ -61,11 +61,11 @@ public sealed partial class Engine
         try
         {
             // A local manifest source replaces the download; the network fetch is capped at 1 MiB.
-            manifestRaw = _o.ManifestSource is { } localSource
+            manifestRaw = _options.ManifestSource is { } localSource
                 ? await localSource(ct)
-                : await _downloader.GetSmallAsync(_o.Trust.Urls.ManifestUrl, ManifestVerifier.MaxEnvelopeBytes, ct);
+                : await _downloader.GetSmallAsync(_options.Trust.Urls.ManifestUrl, ManifestVerifier.MaxEnvelopeBytes, ct);
         }
-        catch (IOException ex) when (_o.ManifestSource != null)
+        catch (IOException ex) when (_options.ManifestSource != null)
         {
             // Only a local source turns an IOException into a configuration error; network read
             // errors fall through.
@@ -87,7 +87,7 @@ public sealed partial class Engine
         }
         // Verification is checked against the highest version already seen, so the stored
         // high-water mark keeps an older manifest from being accepted again.
-        var v = ManifestVerifier.Verify(manifestRaw, _o.Trust, Config.HighestManifestVersion);
+        var v = ManifestVerifier.Verify(manifestRaw, _options.Trust, Config.HighestManifestVersion);
         var m = v.Manifest;
         _log.Info($"Manifest {m.ManifestVersion} verified (schema {m.Schema}, launcher {m.Launcher.Version}).");
         // The high-water mark only ever rises, and it is saved before the manifest is used.
@@ -101,14 +101,14 @@ public sealed partial class Engine
         // If the version does not parse, published keeps its default value and no self-update is
         // offered.
         ManifestVerifier.TryParseVersion(m.Launcher.Version, out var published);
-        if (published > _o.LauncherVersion)
+        if (published > _options.LauncherVersion)
         {
             // A local test manifest must match this exe, or the launcher would try to replace
             // itself with a different build.
-            if (_o.ManifestSource != null)
+            if (_options.ManifestSource != null)
                 throw new LauncherException(ErrorKind.NotConfigured,
                     $"Local test: the manifest names launcher {published}, this exe is " +
-                    $"{_o.LauncherVersion}. Build the test manifest from this exe.");
+                    $"{_options.LauncherVersion}. Build the test manifest from this exe.");
             return new EngineStatus(NextStep.SelfUpdate);
         }
         // Reaching this point means no newer launcher is published, so the earlier swap took
@@ -162,7 +162,7 @@ public sealed partial class Engine
     /// Same as Items(), also reporting what the settings leave out.
     public IReadOnlyList<SyncItem> Items(out List<OmittedFile> omitted) =>
         Syncer.Merge(_index ?? throw new InvalidOperationException("CheckAsync must succeed first."),
-            _manifest!.Manifest.Files, _manifest.Manifest.Rules, _o.Trust.Urls, Choices, out omitted);
+            _manifest!.Manifest.Files, _manifest.Manifest.Rules, _options.Trust.Urls, Choices, out omitted);
 
     /// In-client settings with more than one option (empty before the manifest is verified).
     public IReadOnlyList<VariantChoice> Choices =>
@@ -194,7 +194,7 @@ public sealed partial class Engine
             return false;
         try
         {
-            return _o.IsGameRunning(dir);
+            return _options.IsGameRunning(dir);
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException
             or IOException or UnauthorizedAccessException)
@@ -403,7 +403,7 @@ public sealed partial class Engine
             var saved = Config.InstallPath;
             // Both tests are needed: a missing folder on a ready drive means the folder was
             // deleted, not that the drive is away.
-            return saved != null && !Directory.Exists(saved) && !_o.DriveReady(saved);
+            return saved != null && !Directory.Exists(saved) && !_options.DriveReady(saved);
         }
     }
 
@@ -469,7 +469,7 @@ public sealed partial class Engine
         var folder = source == FolderSource.OwnFolderNew ? PendingOwnFolder : null;
         folder ??= Config.InstallPath ?? "none yet";
         var reason = reasonOverride ?? (source is FolderSource.OwnFolderNew or FolderSource.OwnFolderKnown ? "own client folder" : Config.InstallPath == null ? "to be chosen" : "saved");
-        _log.Info($"Launcher {_o.LauncherVersion} started from {Path.GetFullPath(exePath)}; install folder {folder} (reason: {reason}); {Environment.OSVersion.VersionString}.");
+        _log.Info($"Launcher {_options.LauncherVersion} started from {Path.GetFullPath(exePath)}; install folder {folder} (reason: {reason}); {Environment.OSVersion.VersionString}.");
     }
 
     /// Place for the game; by the first-run screen and from the folder screen. Resets any
