@@ -661,8 +661,8 @@ internal sealed class MainForm : Form
         if (choseThisFolder && !ConfirmNewFolder(target.Path, newInstall: true))
         { await PickFolderAsync(null); return; }
 
-        string? licensed = await Task.Run(() => _engine.ValidateNewFolder(target.Path));
-        if (licensed != null) { await PickFolderAsync(licensed); return; }
+        string? rejected = await Task.Run(() => _engine.ValidateNewFolder(target.Path));
+        if (rejected != null) { await PickFolderAsync(rejected); return; }
 
         if (!choseThisFolder) _log.Info("Player pressed Download the game: " + target.Path + ".");
         // A new install: the folder holds no client to verify file by file.
@@ -827,7 +827,7 @@ internal sealed class MainForm : Form
     {
         string? ours = _engine.InstallPath;
         if (ours != null && _previousFolder == null) { _previousFolder = ours; _engine.ClearInstallFolder(removeState: false, remember: false); }
-        // Fresh means a later check does not treat the launcher's folder as a client again.
+        // FirstRun means a later check does not treat the launcher's folder as a client again.
         _source = FolderSource.FirstRun;
         UpdateGameFolder();
     }
@@ -1119,19 +1119,19 @@ internal sealed class MainForm : Form
                 // pixels between them.
                 x += button.PreferredSize.Width + Px(18);
             }
-            var restart = new Label
+            var hint = new Label
             {
                 ForeColor = TextError, Font = SmallFont, AutoSize = true,
                 Location = new Point(x + Px(6), Px(4))
             };
-            var hint = new Label
+            var description = new Label
             {
                 Text = group.Description ?? "", ForeColor = TextDim, Font = SmallFont, AutoEllipsis = true
             };
-            hint.SetBounds(Px(96), Px(25), _variantPanel.Width - Px(96), Px(20));
-            row.Controls.AddRange([restart, hint]);
+            description.SetBounds(Px(96), Px(25), _variantPanel.Width - Px(96), Px(20));
+            row.Controls.AddRange([hint, description]);
             _variantPanel.Controls.Add(row);
-            _variantRows.Add(new VariantRow(group.Id, groupTitle, options, restart, hint));
+            _variantRows.Add(new VariantRow(group.Id, groupTitle, options, hint, description));
         }
 
         // These rows are built after the form-wide pass, so they are made see-through here.
