@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 
 namespace LanteNo.Launcher.Core;
 
-/// <summary>Everything <see cref="SyncEngine"/> depends on, passed in so the
+/// <summary>Everything <see cref="Engine"/> depends on, passed in so the
 /// engine itself holds no disk paths, no URLs and no statics.</summary>
 public sealed class EngineOptions
 {
@@ -110,7 +110,7 @@ public sealed class EngineOptions
     public int DownloadParallelism { get; init; } = 4;
 
     /// <summary>
-    /// How many <see cref="FileIdentity.Verify"/> passes run at once. Two, not
+    /// How many <see cref="Hashing.Sha256FileAsync"/> passes run at once. Two, not
     /// the download figure: a hash takes its bytes off a disk the game may
     /// itself be reading from.
     /// </summary>

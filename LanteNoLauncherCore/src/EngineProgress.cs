@@ -4,7 +4,7 @@ namespace LanteNo.Launcher.Core;
 /// One progress report, shaped for the UI. The UI only reads this —
 /// it never sees a file name from the server it cannot use.
 ///
-/// <see cref="Done"/>/<see cref="Total"/> are bytes, and <see cref="Phase.Checking"/>
+/// <see cref="Done"/>/<see cref="Total"/> are bytes, and <see cref="Phase.CheckingFiles"/>
 /// has no total: the percentage means "this much of how big this update is",
 /// never "how far through this folder we are".
 /// </summary>

@@ -5,6 +5,6 @@ namespace LanteNo.Launcher.Core;
 /// button state to use with it.
 ///
 /// <see cref="Notice"/> only ever carries the last line of a failure
-/// (<see cref="Friendly"/>) — never an exception type, a stack trace, or a path.
+/// (<see cref="UserMessages"/>) — never an exception type, a stack trace, or a path.
 /// </summary>
 public sealed record EngineStatus(NextStep Step, string? Notice = null);

@@ -9,13 +9,13 @@ namespace LanteNo.Launcher.Core;
 /// and the self manifest (launcher/ tree, signed by the updater key, served from
 /// launcher.example.net). Field names are a wire contract — camelCase on the wire.
 ///
-/// Path safety (rejecting ".." via [PathChecks]) is applied when entries are turned
+/// Path safety (rejecting ".." via <see cref="PathSafety"/>) is applied when entries are turned
 /// into install-tree paths, not here, so a manifest can be parsed and inspected
 /// offline without touching a filesystem.
 /// </summary>
 /// <remarks>
 /// One <see cref="FileEntry"/> type serves both trees, so every field is strictly
-/// optional toward the parser and the manifest [ManifestValidation] pass enforces the
+/// optional toward the parser and the <see cref="ManifestVerifier"/> pass enforces the
 /// tree's required fields (a content entry needs size/sha256/enc/object/packed; a self
 /// entry needs sha256 + url). That keeps a self manifest's <c>sha256</c>+<c>url</c>
 /// entry valid under the content shape while still rejecting a content entry missing
