@@ -3,15 +3,15 @@ using System.IO;
 namespace LanteNo.Launcher.Core;
 
 /// <summary>
-/// The one place a launcher-owned file is put in its final place (new-file.md:
-/// the protected files and mods are "put in place only once verified AND while
-/// the game is closed", each step atomic).
+/// The one place a launcher-owned file is put in its final place (the protected
+/// files and mods are "put in place only once verified AND while the game is
+/// closed", each step atomic).
 /// </summary>
 public static class FileOps
 {
     /// <summary>
     /// Atomic replace on the same volume, after the one-time read-only clear
-    /// some installers leave behind (original log:138). A target another
+    /// some installers leave behind. A target another
     /// process is holding is "the game is running", not a disk error.
     /// </summary>
     public static void Replace(string source, string target, string displayPath)

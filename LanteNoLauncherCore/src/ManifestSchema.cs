@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace LanteNo.Launcher.Core;
 
 /// <summary>
-/// JSON model for a launcher release manifest (docs/launcher/02 §3.3). Two shapes:
+/// JSON model for a launcher release manifest. Two shapes:
 /// the content manifest (game/ tree, signed by the launcher key, served from the CDN)
 /// and the self manifest (launcher/ tree, signed by the updater key, served from
 /// launcher.example.net). Field names are a wire contract — camelCase on the wire.
@@ -29,7 +29,7 @@ public sealed record FileEntry
     /// <summary>Plain byte size of the file. Content manifest only.</summary>
     public long Size { get; init; }
 
-    /// <summary>Lower-case hex SHA-256 of the PLAIN file bytes (the install-tree check; docs/launcher/01 §3.5.2 probe 1).</summary>
+    /// <summary>Lower-case hex SHA-256 of the PLAIN file bytes (the install-tree check).</summary>
     public string Sha256 { get; init; } = "";
 
     /// <summary>Full https download URL — CDN-hosted asset, or the self manifest's per-file URL under the updater host.</summary>
@@ -41,7 +41,7 @@ public sealed record FileEntry
     /// <summary>store/<sha> object name (lower-case hex SHA-256 of the PLAIN bytes). Content manifest only.</summary>
     public string? Object { get; init; }
 
-    /// <summary>Downloaded (packed) byte size — verified before decompress-on-write (04 §1.2.3). Content manifest only.</summary>
+    /// <summary>Downloaded (packed) byte size — verified before decompress-on-write. Content manifest only.</summary>
     public long? Packed { get; init; }
 
     /// <summary>True when the wire encoding is gzip.</summary>
@@ -50,7 +50,7 @@ public sealed record FileEntry
 }
 
 /// <summary>
-/// The sync rule set carried only by the content manifest (docs/launcher/02 §3.3.1).
+/// The sync rule set carried only by the content manifest.
 /// Paths are game-relative directories (forward slashes, no leading slash); matching
 /// is OrdinalIgnoreCase.
 /// </summary>
@@ -67,12 +67,12 @@ public sealed record SyncRules
 }
 
 /// <summary>
-/// The base index published with the game (docs/launcher/02 §3.3.1): every asset of the
+/// The base index published with the game: every asset of the
 /// current build — never updated, only replaced when the base changes.
 /// </summary>
 public sealed record BaseIndex
 {
-    /// <summary>Index format version; must be 1 (M0).</summary>
+    /// <summary>Index format version; must be 1.</summary>
     public int Format { get; init; } = 1;
 
     /// <summary>One entry per game asset.</summary>
@@ -100,12 +100,12 @@ public sealed record IndexEntry
     /// <summary>Downloaded byte size.</summary>
     public long Packed { get; init; }
 
-    /// <summary>Wire encoding, "gzip" or "none". Omitted on the wire ⇒ "none" (02 §3.3.1).</summary>
+    /// <summary>Wire encoding, "gzip" or "none". Omitted on the wire ⇒ "none".</summary>
     public string Enc { get; init; } = "none";
 }
 
 /// <summary>
-/// Detached-signature envelope (docs/launcher/02 §2.4): the canonical manifest bytes,
+/// Detached-signature envelope: the canonical manifest bytes,
 /// base64'd, plus a base64 Ed25519 signature over CanonicalMessage(payload).
 /// </summary>
 public sealed record ManifestEnvelope

@@ -8,7 +8,7 @@ using Org.BouncyCastle.Security;
 namespace LanteNo.Launcher.Core;
 
 /// <summary>
-/// Detached Ed25519 manifest signing and envelope construction (docs/launcher/02 §2.4).
+/// Detached Ed25519 manifest signing and envelope construction.
 /// </summary>
 /// <remarks>
 /// The message actually signed is "<see cref="Context"/>" followed by the canonical
@@ -90,7 +90,7 @@ public static class ManifestSigner
         catch (InvalidOperationException) { return false; }
     }
 
-    /// <summary>Builds the signed envelope for a manifest object (see docs/launcher/02 §2.4).</summary>
+    /// <summary>Builds the signed envelope for a manifest object.</summary>
     public static byte[] BuildEnvelope(Manifest manifest, byte[] privateKey)
     {
         // The payload signed here is the compact form, and the signature covers exactly these

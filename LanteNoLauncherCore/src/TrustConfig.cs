@@ -17,9 +17,9 @@ public sealed class TrustConfig
         PublicKeys = publicKeys;
     }
 
-    /// <summary>The allowlisted host and scheme (network.md, R-23).</summary>
+    /// <summary>The allowlisted host and scheme.</summary>
     public UrlPolicy Urls { get; }
 
-    /// <summary>The trusted public keys (new-file.md "The public keys").</summary>
+    /// <summary>The trusted public keys.</summary>
     public IReadOnlyList<byte[]> PublicKeys { get; }
 }

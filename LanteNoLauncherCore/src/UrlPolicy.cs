@@ -7,8 +7,7 @@ using System.Text.RegularExpressions;
 namespace LanteNo.Launcher.Core;
 
 /// <summary>
-/// The download host and exactly what may be fetched from it (components.md
-/// "The download host and what may be fetched"). The scheme is https in every
+/// The download host and exactly what may be fetched from it. The scheme is https in every
 /// shipped build; loopback http is reachable ONLY through ForLoopbackTests.
 /// </summary>
 public sealed partial class UrlPolicy
@@ -89,7 +88,7 @@ public sealed partial class UrlPolicy
             throw new ForbiddenUrlException($"User info or fragment in URL: {Show(uri.OriginalString)}");
     }
 
-    /// <summary>Logs stay human-readable: 120-character cut (network.md Errors).</summary>
+    /// <summary>Logs stay human-readable: 120-character cut.</summary>
     private static string Show(string url) =>
         "'" + (url.Length > 120 ? url[..120] : url) + "'";
 

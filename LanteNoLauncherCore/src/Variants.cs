@@ -3,9 +3,8 @@ using System.Text.Json;
 namespace LanteNo.Launcher.Core;
 
 /// <summary>
-/// The variant choice for one group (new-file.md "Per-file hash/size for
-/// variant-chosen files", lifecycle.md "variant_choices"): which build was
-/// chosen, so an update reproduces exactly the same files.
+/// The variant choice for one group: which build was chosen, so an update
+/// reproduces exactly the same files.
 /// </summary>
 public sealed record VariantChoice(VariantGroup Group, VariantOption Selected)
 {
