@@ -1362,7 +1362,7 @@ internal sealed class MainForm : Form
     private int _shownDetailsVersion = -1;
 
     // Asked when the launcher was started from a new place and a game installed earlier was found.
-    private LanteNo.Launcher.Core.FolderAnswer AskFolderDialog(LanteNo.Launcher.Core.FolderQuestion question)
+    private FolderAnswer AskFolderDialog(FolderQuestion question)
     {
         var saved = new TaskDialogCommandLinkButton(L10n.T("Use the existing game", "Χρήση του υπάρχοντος παιχνιδιού"), question.SavedFolder);
         var fresh = new TaskDialogCommandLinkButton(L10n.T("Install a new copy here", "Νέα εγκατάσταση εδώ"), question.NewFolderHere);
@@ -1378,9 +1378,9 @@ internal sealed class MainForm : Form
         var button = TaskDialog.ShowDialog(this, page);
         // With AllowCancel off, any result other than the two named buttons counts as keeping the
         // saved folder.
-        return button == fresh ? LanteNo.Launcher.Core.FolderAnswer.InstallHere
-            : button == other ? LanteNo.Launcher.Core.FolderAnswer.ChooseAnother
-            : LanteNo.Launcher.Core.FolderAnswer.UseSaved;
+        return button == fresh ? FolderAnswer.InstallHere
+            : button == other ? FolderAnswer.ChooseAnother
+            : FolderAnswer.UseSaved;
     }
 
     private void StartProgress()

@@ -1,4 +1,5 @@
 using System.IO;
+using LanteNo.Launcher.Core;
 
 namespace LanteNo.Launcher;
 
@@ -31,7 +32,7 @@ internal static class Program
         using var mutex = new Mutex(true, "Local\\DortaDor", out var firstInstance);
         if (!firstInstance)
         {
-            MessageBox.Show(LanteNo.Launcher.Core.L10n.T("The LanteNo launcher is already open.", "Ο launcher του LanteNo είναι ήδη ανοιχτός."), "LanteNo",
+            MessageBox.Show(L10n.T("The LanteNo launcher is already open.", "Ο launcher του LanteNo είναι ήδη ανοιχτός."), "LanteNo",
                 MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
@@ -39,7 +40,7 @@ internal static class Program
         // A test drive keeps its own folder so it neither reads nor writes the live install's.
         var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             test == null ? "DortaDor" : "DortaDor-localtest");
-        var log = new LanteNo.Launcher.Core.FileLog(Path.Combine(dir, "logs"));
+        var log = new FileLog(Path.Combine(dir, "logs"));
         // With CatchException, UI thread exceptions reach the ThreadException handler and are
         // logged instead of ending the process.
         Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
@@ -48,7 +49,7 @@ internal static class Program
 
         var runningPath = Environment.ProcessPath!; // exactly what the operating system reports
         // Runs before anything else starts up, with the same path the launcher is running from.
-        LanteNo.Launcher.Core.SelfUpdater.Cleanup(runningPath);
+        SelfUpdater.Cleanup(runningPath);
 
         try
         {
@@ -57,17 +58,17 @@ internal static class Program
             {
                 // A local test keeps the live URLs but trusts only the key given on the command
                 // line.
-                trust = new LanteNo.Launcher.Core.TrustConfig(trust.Urls, new[] { test.PublicKey });
+                trust = new TrustConfig(trust.Urls, new[] { test.PublicKey });
                 log.Warn($"LOCAL TEST: manifest from {test.ManifestFile}; settings in {dir}"
                          + (test.ObjectDir == null ? "." : $"; release files from {test.ObjectDir} where present."));
             }
 
-            var engine = new LanteNo.Launcher.Core.Engine(new LanteNo.Launcher.Core.EngineOptions
+            var engine = new Engine(new EngineOptions
             {
                 Trust = trust,
                 LauncherVersion = BuildConfig.Version,
                 ConfigDir = dir,
-                Http = LanteNo.Launcher.Core.HttpFactory.Create(),
+                Http = HttpFactory.Create(),
                 Log = log,
                 ManifestSource = test == null ? null : ct => File.ReadAllBytesAsync(test.ManifestFile, ct),
                 LocalObjectDir = test?.ObjectDir,
@@ -82,10 +83,10 @@ internal static class Program
 
             Application.Run(form);
         }
-        catch (LanteNo.Launcher.Core.LauncherException ex)
+        catch (LauncherException ex)
         {
             log.Error($"Launcher {BuildConfig.Version} started from {runningPath} but could not start up", ex);
-            MessageBox.Show(LanteNo.Launcher.Core.UserMessages.For(ex), "LanteNo", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(UserMessages.For(ex), "LanteNo", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }

@@ -36,7 +36,7 @@ public sealed class EngineOptions
     /// Defaults to a do-nothing log so an engine built without one still runs instead of needing a
     /// null check at every log call.
     /// </summary>
-    public ILog Log { get; init; } = Core.NullLog.Instance;
+    public ILog Log { get; init; } = NullLog.Instance;
 
     /// <summary>Attempt number (zero-based) → how long to wait before trying
     /// again. <c>null</c> in tests for a zero wait.</summary>
