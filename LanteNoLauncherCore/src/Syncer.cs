@@ -446,8 +446,7 @@ public sealed class Syncer
     {
         var first = items[0];
         var part = Path.Combine(temp, first.Object + ".part");
-        var localDir = LocalObjectDir;
-        var local = localDir != null ? Path.Combine(localDir, first.Object) : null;
+        var local = LocalObjectDir != null ? Path.Combine(LocalObjectDir, first.Object) : null;
         if (local != null && File.Exists(local))
         {
             File.Copy(local, part, overwrite: true);
